@@ -2,6 +2,7 @@
  * Loads the packaged SVG asset once, parses the d attribute of its single path into a WPF
  * Geometry, and exposes the frozen result through the static Mark property.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Media;

@@ -59,7 +59,7 @@ public sealed class Messages
 		{
 			// When several active profile keys are listed, only the first match is tried.
 			var (own, wrapped) = matches[0];
-			using var private_rsa = keys.Private(own);
+			using var private_rsa = keys.Private(own, false);
 			var key = private_rsa.Decrypt(wrapped, RSAEncryptionPadding.OaepSHA256);
 			// The key is wiped even when the length check or tag check throws; the associated data
 			// binds the protected header and Aad to the ciphertext.
