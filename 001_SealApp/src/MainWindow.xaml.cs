@@ -242,9 +242,10 @@ public partial class MainWindow : Window
 
   private void ShowContact()
   {
-    selected = Selected?.Id;
-    ContactView.Visibility = Selected is null ? Visibility.Collapsed : Visibility.Visible;
-    if (Selected is not { } contact) return;
+    Contact? contact = Selected;
+    selected = contact?.Id;
+    ContactView.Visibility = contact is null ? Visibility.Collapsed : Visibility.Visible;
+    if (contact is null) return;
     ContactFingerprints.Text = Fingerprints(contact.Public);
     ContactActive.IsChecked = contact.Active;
     ContactNote.Text = contact.Note;
