@@ -137,8 +137,7 @@ internal sealed class Workspace : INotifyPropertyChanged, IDisposable
   {
     // Restore is allowed only while no profile is loaded.
     if (User != null) throw new InvalidOperationException();
-    // 24 << 20 caps the file at 25,165,824 bytes.
-    byte[] value = BoundedFile.Read(file, 24 << 20);
+    byte[] value = BoundedFile.Read(file, Storage.Backup.Limit);
     Profile restored = new Backup(local).Restore(value, password,
       keys.ValidateProfile);
     Save(restored, Screen.Keys);

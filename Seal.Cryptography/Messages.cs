@@ -25,7 +25,7 @@ public sealed class Messages
 	/// <summary> Проверяет подпись и расшифровывает сообщение </summary>
 	public Opened Decrypt(Profile profile, string message)
 	{
-		var e = Wire.Read<Envelope>(Codec.Unwrap(message, "MESSAGE", 40 * 1024 * 1024));
+		var e = Wire.Read<Envelope>(Codec.Unwrap(message, "MESSAGE", Codec.MessageLimit));
 		// Header is a record, so this is a value comparison: every field must equal Algorithms.
 		Wire.Check(e.Protected.Length < 512 && Wire.Read<Header>(Codec.Decode(e.Protected)) == Algorithms, "Неподдерживаемая версия или алгоритм.");
 		var n = e.Recipients.Length;
@@ -81,7 +81,7 @@ public sealed class Messages
 		// base64url, the RSA signature size.
 		Wire.Check(first > 0 && first < 512 && last > first + 1 && compact.Length - last == 513, "Невозможно проверить подпись.");
 		var signed = Wire.Read<SignHeader>(Codec.Decode(System.Text.Encoding.ASCII.GetString(compact[..first])));
-		Wire.Check(signed is not null && signed.Alg == "PS256" && signed.Typ == "seal-v1", "Невозможно проверить подпись.");
+		Wire.Check(signed is not null && signed.Alg == Keys.Signing && signed.Typ == "seal-v1", "Невозможно проверить подпись.");
 		var signature = Codec.Decode(System.Text.Encoding.ASCII.GetString(compact[(last + 1)..]), 384);
 		var raw = compact[(first + 1)..last];
 		// Only unpadded base64url characters are allowed in the payload.
@@ -112,7 +112,7 @@ public sealed class Messages
 		}
 	}
 
-	static readonly Header Algorithms = new("RSA-OAEP-256", "A256GCM", "seal-v1", "JWS");
+	static readonly Header Algorithms = new(Keys.Encryption, "A256GCM", "seal-v1", "JWS");
 
 	readonly Keys keys;
 
