@@ -43,7 +43,7 @@ public record Profile(int V, Pair[] Keys, Contact[] Contacts, Group[] Groups, Se
         foreach (var id in selection.Distinct()) { var contact = Contacts.SingleOrDefault(x => x.Id == id); if (contact is null || !contact.Active || !contact.Verified) throw new InvalidDataException("Проверьте ключи всех адресатов и их активность."); result.Add(contact.Public); }
         // Self is counted in the limit: 64 contacts plus self gives 65 and fails, and an empty
         // selection without self gives 0 and fails.
-        if (includeSelf) result.Add(Current.Public); var count = result.Count; Wire.Check(count is >= 1 and <= 64, "Выберите от 1 до 64 получателей."); return result.ToArray();
+        if (includeSelf) result.Add(Current.Public); Wire.Check(result.Count is >= 1 and <= 64, "Выберите от 1 до 64 получателей."); return result.ToArray();
     }
     // An inactive or unverified pair must not make incoming data look trusted for display.
     public Owner? TrustedOwner(Bundle sender) => Keys.FirstOrDefault(k => k.Active && k.Public.HasSameKeys(sender))?.Public.Owner ?? Contacts.FirstOrDefault(c => c.Active && c.Verified && c.Public.HasSameKeys(sender))?.Owner;

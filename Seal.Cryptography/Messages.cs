@@ -28,8 +28,7 @@ public sealed class Messages
 		var e = Wire.Read<Envelope>(Codec.Unwrap(message, "MESSAGE", Codec.MessageLimit));
 		// Header is a record, so this is a value comparison: every field must equal Algorithms.
 		Wire.Check(e.Protected.Length < 512 && Wire.Read<Header>(Codec.Decode(e.Protected)) == Algorithms, "Неподдерживаемая версия или алгоритм.");
-		var n = e.Recipients.Length;
-		Wire.Check(n is >= 1 and <= 64, "Некорректный формат или версия данных.");
+		Wire.Check(e.Recipients.Length is >= 1 and <= 64, "Некорректный формат или версия данных.");
 		var ids = new List<string>();
 		var matches = new List<(Pair, byte[])>();
 		foreach (var item in e.Recipients)
