@@ -38,10 +38,10 @@ internal sealed class WindowsSession : IDisposable
     const int sessionChange = 0x02B1;
     const int locked = 7;
     const int disconnected = 2;
-    const int remote = 4;
+    const int remoteDisconnected = 4;
     // handled is left false and 0 is returned, so other hooks still see the message.
     if (message == sessionChange && (param == locked ||
-      param == remote || param == disconnected)) clear();
+      param == remoteDisconnected || param == disconnected)) clear();
     return 0;
   }
 
@@ -107,9 +107,9 @@ internal sealed class WindowsSession : IDisposable
         if (text != null)
         {
           // The temporary char array is wiped after copying, even if the copy throws.
-          char[] wide16 = text.ToCharArray();
-          try { Marshal.Copy(wide16, 0, bytes, wide16.Length); }
-          finally { Array.Clear(wide16); }
+          char[] chars = text.ToCharArray();
+          try { Marshal.Copy(chars, 0, bytes, chars.Length); }
+          finally { Array.Clear(chars); }
         }
       }
       finally { GlobalUnlock(value); }

@@ -100,11 +100,11 @@ internal sealed class Workspace : INotifyPropertyChanged, IDisposable
     Save(Profile with { Contacts = people }, Screen.Contacts);
   }
 
-  public void Receive(string s, Func<Bundle, bool> confirm)
+  public void Receive(string message, Func<Bundle, bool> confirm)
   {
     // If Clear runs during decryption or confirm, Generation differs and the result is dropped.
     int attempt = Generation;
-    Opened opened = exchange.Decrypt(Profile, s);
+    Opened opened = exchange.Decrypt(Profile, message);
     try
     {
       if (!opened.Trusted && !confirm(opened.Sender)) return;

@@ -36,13 +36,13 @@ public static class Codec
 		// The limit applies to the raw text, before line endings are normalised.
 		Wire.Check(text.Length<=limit,"Слишком большой блок данных.");
 		text=text.TrimEnd('\r','\n').Replace("\r\n","\n");
-		string a="-----BEGIN SEAL "+label+"-----\n",b="\n-----END SEAL "+label+"-----";
+		string begin="-----BEGIN SEAL "+label+"-----\n",end="\n-----END SEAL "+label+"-----";
 		// The length condition requires a non-empty body between the two marker lines.
-		Wire.Check(text.StartsWith(a,StringComparison.Ordinal)&&text.EndsWith(b,StringComparison.Ordinal)&&text.Length > a.Length + b.Length,"Проверьте начальную и конечную строки блока Seal.");
-		string s=text.Remove(text.Length-b.Length,b.Length).Remove(0,a.Length).Replace("\n","");
+		Wire.Check(text.StartsWith(begin,StringComparison.Ordinal)&&text.EndsWith(end,StringComparison.Ordinal)&&text.Length > begin.Length + end.Length,"Проверьте начальную и конечную строки блока Seal.");
+		string body=text.Remove(text.Length-end.Length,end.Length).Remove(0,begin.Length).Replace("\n","");
 		// The round trip refuses base64 that decodes but is not in canonical form, such as text
 		// with embedded spaces.
-		byte[] bytes=Convert.FromBase64String(s);Wire.Check(Convert.ToBase64String(bytes)==s,"Некорректный формат или версия данных.");return bytes;
+		byte[] bytes=Convert.FromBase64String(body);Wire.Check(Convert.ToBase64String(bytes)==body,"Некорректный формат или версия данных.");return bytes;
 	}
 }
 public sealed class Keys(IProtection protection)

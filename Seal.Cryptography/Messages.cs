@@ -58,8 +58,8 @@ public sealed class Messages
 		{
 			// When several active profile keys are listed, only the first match is tried.
 			var (own, wrapped) = matches[0];
-			using var private_rsa = keys.Private(own, false);
-			var key = private_rsa.Decrypt(wrapped, RSAEncryptionPadding.OaepSHA256);
+			using var privateKey = keys.Private(own, false);
+			var key = privateKey.Decrypt(wrapped, RSAEncryptionPadding.OaepSHA256);
 			// The key is wiped even when the length check or tag check throws; the associated data
 			// binds the protected header and Aad to the ciphertext.
 			try { Wire.Check(key.Length == 32, "Некорректный формат или версия данных."); using var aes = new AesGcm(key, 16); aes.Decrypt(iv, encrypted, tag, decrypted, System.Text.Encoding.ASCII.GetBytes(e.Protected + "." + e.Aad)); }
